@@ -721,6 +721,11 @@ namespace MazeRace
                 base.ThreadDraw(deltaMilliSeconds, renderMode);
             }
 
+            public void ThreadDraw(RenderMode renderMode, Matrix[] instanceMatrices, int passedInstanceMatrixCount)
+            {
+                ThreadDraw(renderMode, instanceMatrices, passedInstanceMatrixCount, null);
+            }
+
             // instanceMatrices or instancedata can be null, instancematrixcount is not used unless instancematrices is not null
             public void ThreadDraw(RenderMode renderMode, Matrix[] instanceMatrices, int passedInstanceMatrixCount, 
                 GameModelEntityRenderData[] instanceData)

@@ -118,7 +118,7 @@ namespace MazeRace
         public void CreateDashboardMap()
         {
             //create the maze render target
-            GameRaceTrackRenderData trackdata = GameGlobals.g_Track.GetMazeData();
+            GameRaceTrack.MazeInfo[,] trackdata = GameGlobals.g_Track.GetMazeData();
             m_MazeRenderTarget.CreateRenderTarget(m_DashboardTextureSize, m_DashboardTextureSize, SurfaceFormat.Color);
             m_MazeScaleTarget.CreateRenderTarget(m_DashboardTextureSize, m_DashboardTextureSize, SurfaceFormat.Color);
 

@@ -17,6 +17,10 @@ namespace MazeRace
           Cleaning,
 		  Paused }
 
+		public enum s_GameModeValues
+		{ Sequence = 0,
+		  Random = 1 }
+
 		public enum ControlType
 		{ MenuControl,
 		  VehicleLook,

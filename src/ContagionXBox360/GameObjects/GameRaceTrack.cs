@@ -53,6 +53,15 @@ namespace MazeRace
             public int z;
             
         }
+
+        // edge of a tile, in the order gates are stored (gate = direction + 1)
+        public enum CardinalDirection
+        {
+            Up,
+            Right,
+            Down,
+            Left
+        }
         
         
         // wall and floor models are the base models for the maze
@@ -111,6 +120,11 @@ namespace MazeRace
         public MazeInfo[,] GetMazeData()
         {
             return m_MazeData;
+        }
+
+        public void GetMazeIndicesFromLocation(out TilePosition tpos, Vector3 location)
+        {
+            GetMazeIndicesFromLocation(out tpos, location, false);
         }
 
         // determines what maze xz indices someone is standing on given a positions in world coordinates

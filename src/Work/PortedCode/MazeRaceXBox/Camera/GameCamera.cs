@@ -1,6 +1,7 @@
 using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
+using MazeRace.Utilities;
 
 namespace MazeRace
 {
