@@ -7,11 +7,16 @@ float Duration;
 float DurationRandomness;
 float3 Gravity;
 float EndVelocity;
-float4 MinColor;
-float4 MaxColor;
-float2 RotateSpeed;
-float2 StartSize;
-float2 EndSize;
+float3 MinColor;
+float3 MaxColor;
+float MinAlpha;
+float MaxAlpha;
+float MinRotateSpeed;
+float MaxRotateSpeed;
+float MinStartSize;
+float MaxStartSize;
+float MinEndSize;
+float MaxEndSize;
 texture Texture;
 technique NonRotatingParticles { pass P0 { } }
 technique RotatingParticles { pass P0 { } }
