@@ -133,7 +133,7 @@ namespace MazeRace
 
             if (m_Health <= 0)
             {
-                if (!m_Crashing)
+                if (!m_Crashing && !m_Destroying)
                 {
                     GameGlobals.g_GameStatus.ScoreAIDestruction(this, Translation);
                 }
@@ -192,7 +192,7 @@ namespace MazeRace
             Matrix aiWorld;
 
             aiWorld = Transform;
-            tilepos = GameAINavigation.GetNextTile(aiWorld.Translation, Transform.Forward, m_bCanPassClosedGates, m_bWantsToAvoidPlayer, ref m_bAmbientDirection);
+            tilepos = GameAINavigation.GetNextTile(aiWorld.Translation, Transform.Backward, m_bCanPassClosedGates, m_bWantsToAvoidPlayer, ref m_bAmbientDirection);
 
             m_SplineTargetsAI[0] = m_SplineTargetsAI[m_SplineIndex - 1];
             m_SplineTargetsAI[1] = m_SplineTargetsAI[m_SplineIndex];
