@@ -1,5 +1,5 @@
 // Stand-in for XNA 3.1 Microsoft.Xna.Framework.Content: ContentManager reads the placeholder content files
-// (notes/FORMATS.md) under the program's directory, and ContentLoadException, thrown for a missing asset.
+// (README.md, "Content formats") under the program's directory, and ContentLoadException, thrown for a missing asset.
 using System;
 using System.Collections.Generic;
 using System.IO;

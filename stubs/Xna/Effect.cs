@@ -1,6 +1,6 @@
 // Stand-in for the XNA 3.1 effect classes: Effect, EffectParameter(+Collection), techniques, passes,
 // BasicEffect, EffectPool, and the reader of the placeholder .fx files (parameter and technique
-// declarations only, see notes/FORMATS.md). Parameters keep the values they are given; nothing is drawn.
+// declarations only, see README.md). Parameters keep the values they are given; nothing is drawn.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,5 +1,5 @@
 // Stand-in for the XNA 3.1 model classes: Model, ModelBone(+Collection), ModelMesh(+Collection),
-// ModelMeshPart(+Collection), and the reader of the placeholder .model files (notes/FORMATS.md), which
+// ModelMeshPart(+Collection), and the reader of the placeholder .model files (README.md, "Content formats"), which
 // builds the model as the game's lost model processor did. Models keep bones and tags; nothing is drawn.
 using System;
 using System.Collections.Generic;

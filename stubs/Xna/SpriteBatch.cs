@@ -1,5 +1,5 @@
 // Stand-in for XNA 3.1 SpriteBatch, SpriteBlendMode, SaveStateMode and SpriteFont (read from the .spritefont
-// font description, notes/FORMATS.md). Nothing is drawn: DrawString records the strings, and
+// font description, README.md). Nothing is drawn: DrawString records the strings, and
 // GraphicsDevice.Present prints each changed frame of them to standard output (the screen text).
 using System;
 using System.Collections.Generic;
