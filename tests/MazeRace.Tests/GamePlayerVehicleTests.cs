@@ -106,6 +106,11 @@ namespace MazeRace.Tests
                 run.WaitUntil(() => GameGlobals.g_GameStatus.GetRunningGameStats().destroyedBugs == 1, 3000);
                 Assert.Equal(300, GameGlobals.g_GameStatus.GetRunningGameStats().levelScore);
                 run.WaitUntil(() => bug.Translation.Y < 90.0f, 3000);
+
+                // once it is destroyed, hits score no more
+                bug.Destroy();
+                bug.TakeDamage(1.0f);
+                Assert.Equal(1, GameGlobals.g_GameStatus.GetRunningGameStats().destroyedBugs);
             }
         }
 
