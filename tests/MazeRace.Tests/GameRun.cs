@@ -28,6 +28,7 @@ namespace MazeRace.Tests
 
         private readonly LineReader m_Input = new LineReader();
         private readonly StringBuilder m_Output = new StringBuilder();
+        private TextWriter m_Writer;
         private Thread m_GameThread;
         private Exception m_GameException;
 
@@ -35,7 +36,8 @@ namespace MazeRace.Tests
         {
             GameRun run = new GameRun();
             Console.SetIn(run.m_Input);
-            Console.SetOut(TextWriter.Synchronized(new StringWriter(run.m_Output)));
+            run.m_Writer = TextWriter.Synchronized(new StringWriter(run.m_Output));
+            Console.SetOut(run.m_Writer);
             run.m_GameThread = new Thread(run.RunGame);
             run.m_GameThread.Start();
             return run;
@@ -58,7 +60,8 @@ namespace MazeRace.Tests
 
         public string Output
         {
-            get { lock (m_Output) { return m_Output.ToString(); } }
+            // the synchronized writer locks itself while it writes
+            get { lock (m_Writer) { return m_Output.ToString(); } }
         }
 
         public bool HasExited
