@@ -1,6 +1,7 @@
 // Stand-in for XNA 3.1 gamer services (Microsoft.Xna.Framework.GamerServices): the Guide finds one storage
-// device at once, and its on-screen keyboard takes the next line of standard input as the typed text
-// (an empty line accepts the default). Sign-in is not rebuilt: no gamer is signed in.
+// device at once; its on-screen keyboard prints its title and description and takes the next line of
+// standard input as the typed text (an empty line accepts the default). Sign-in is not rebuilt: no gamer
+// is signed in.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -109,6 +110,9 @@ namespace Microsoft.Xna.Framework.GamerServices
             result.m_State = state;
             result.m_Text = defaultText;
             s_Keyboard = result;
+
+            // the keyboard's screen: its title, description and the text it starts with
+            Console.Out.WriteLine(String.Join(Environment.NewLine, "--", title, description, defaultText));
             return result;
         }
 

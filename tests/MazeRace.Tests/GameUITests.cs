@@ -157,8 +157,8 @@ namespace MazeRace.Tests
                 WaitForLines(run, 0, "Game Over\nGame interrupted\nCreated Hives: 0\nDestroyed Hives: 0\nDestroyed Bugs: 1\n" +
                     "Infestations removed: 0\nCompletion Bonus: 0\nLevel Score: 300\nTotal Score: 300");
 
-                // the top-10 keyboard takes the name; the list is saved
-                run.WaitUntil(() => GameGlobals.g_GameStatus.IsPlayerEnteringName(), 3000);
+                // the top-10 keyboard asks for a name (no gamer signed in: "Name") and takes it; the list is saved
+                WaitForLines(run, 0, "Top 10 Score\nCongratulations! You placed 1st in the top ten score list. Please enter your name:\nName");
                 run.Send("Tester");
                 run.WaitUntil(() => !GameGlobals.g_GameStatus.IsPlayerEnteringName(), 3000);
                 using (BinaryReader reader = new BinaryReader(File.OpenRead(file)))
