@@ -69,15 +69,16 @@ namespace Microsoft.Xna.Framework.Graphics
         {
             text = Regex.Replace(text, @"//[^\n]*", "");
 
+            const string technique = @"technique\s+(\w+)\s*\{((?:[^{}]|\{[^{}]*\})*)\}";
             List<EffectTechnique> techniques = new List<EffectTechnique>();
-            foreach (Match t in Regex.Matches(text, @"technique\s+(\w+)\s*\{((?:[^{}]|\{[^{}]*\})*)\}"))
+            foreach (Match t in Regex.Matches(text, technique))
             {
                 List<EffectPass> passes = new List<EffectPass>();
                 foreach (Match p in Regex.Matches(t.Groups[2].Value, @"pass\s+(\w+)"))
                     passes.Add(new EffectPass());
                 techniques.Add(new EffectTechnique(t.Groups[1].Value, new EffectPassCollection(passes)));
             }
-            text = Regex.Replace(text, @"technique\s+\w+\s*\{((?:[^{}]|\{[^{}]*\})*)\}", "");
+            text = Regex.Replace(text, technique, "");
             text = Regex.Replace(text, @"sampler_state\s*\{[^}]*\}", "");
 
             List<EffectParameter> parameters = new List<EffectParameter>();
