@@ -319,7 +319,7 @@ namespace MazeRace
                 int aiPointCount = 0;
                 foreach (ModelBone b in m_XnaModel.Bones)
                 {
-                    if(b.Name.Contains(AI_BONE_TAG))
+                    if(b.Name.StartsWith(AI_BONE_TAG))
                         aiPointCount++;
                 }
 
@@ -560,8 +560,22 @@ namespace MazeRace
                     int dataLength = (indexElementSize == IndexElementSize.SixteenBits) ? 2 : 4;
 
                     int numIndices = mesh.IndexBuffer.SizeInBytes / dataLength;
-                    ushort[] originalMeshIndices = new ushort[numIndices];
-                    mesh.IndexBuffer.GetData(originalMeshIndices);
+                    int[] originalMeshIndices = new int[numIndices];
+                    if (dataLength == 2)
+                    {
+                        ushort[] shortIndices = new ushort[numIndices];
+                        mesh.IndexBuffer.GetData(shortIndices);
+                        Array.Copy(shortIndices, originalMeshIndices, numIndices);
+                    }
+                    else
+                        mesh.IndexBuffer.GetData(originalMeshIndices);
+
+                    // offsets past 16 bits need 32-bit indices
+                    if (m_MeshVertexCounts[i] * c_MAX_INSTANCE_COUNT > ushort.MaxValue + 1)
+                    {
+                        indexElementSize = IndexElementSize.ThirtyTwoBits;
+                        dataLength = 4;
+                    }
                 
                     foreach(ModelMeshPart part in mesh.MeshParts) {
 
@@ -570,7 +584,7 @@ namespace MazeRace
                         pTag.partIndexBuffer = new IndexBuffer(GameGlobals.g_GraphicsDeviceManager.GraphicsDevice,
                             pTag.indexCount * dataLength * c_MAX_INSTANCE_COUNT, BufferUsage.None, indexElementSize);
 
-                        ushort[] instancedIndices = new ushort[pTag.indexCount * c_MAX_INSTANCE_COUNT];
+                        int[] instancedIndices = new int[pTag.indexCount * c_MAX_INSTANCE_COUNT];
                         int indiceCounter = 0;
                         for (int instCount = 0; instCount < c_MAX_INSTANCE_COUNT; instCount++)
                         {
@@ -583,12 +597,15 @@ namespace MazeRace
                             // Loop through each index in the current part (offsetted as specified above) saving to the new instanced index buffer
                             for (var index = 0; index < pTag.indexCount; index++)
                             {
-                                instancedIndices[indiceCounter] = (ushort)(originalMeshIndices[index + part.StartIndex] + indexOffset);
+                                instancedIndices[indiceCounter] = originalMeshIndices[index + part.StartIndex] + indexOffset;
                                 indiceCounter++;
                             }
                         }
 
-                        pTag.partIndexBuffer.SetData<ushort>(instancedIndices);
+                        if (dataLength == 2)
+                            pTag.partIndexBuffer.SetData<ushort>(Array.ConvertAll(instancedIndices, value => (ushort)value));
+                        else
+                            pTag.partIndexBuffer.SetData<int>(instancedIndices);
                     }
                 }
             }
