@@ -107,12 +107,11 @@ namespace MazeRace
             else
             {
                 //If in menu, any player can control the menu
-                //The player that presses a button first becomes the active player
+                //A pad that only had the button up does not become the active player
                 for (int i = 0; i < MaxPlayers; i++)
                 {
                     if (m_LastGamePadStates[i].IsButtonUp(button))
                     {
-                        m_ActivePlayer = (PlayerIndex)i;
                         return true;
                     }
                 }
