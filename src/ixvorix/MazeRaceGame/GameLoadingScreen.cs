@@ -91,16 +91,17 @@ namespace MazeRace
         {
             var now = DateTime.UtcNow;
             var is_pc_time = now.Millisecond +
-                (System.DateTime.UtcNow.Second * 1000) +
-                (System.DateTime.UtcNow.Minute * 1000 * 60)
-                + (System.DateTime.UtcNow.Hour * 1000 * 60 * 60);
+                (now.Second * 1000) +
+                (now.Minute * 1000 * 60)
+                + (now.Hour * 1000 * 60 * 60);
             var frame_time = is_pc_time;
 
 
             float deltaMiliseconds = (float)(frame_time - m_FrameTime);
 
 
-            if (m_FrameTime == 0)
+            // no step on the first frame, nor when the clock passes midnight
+            if (m_FrameTime == 0 || deltaMiliseconds < 0)
             {
                 deltaMiliseconds = 0;
             }

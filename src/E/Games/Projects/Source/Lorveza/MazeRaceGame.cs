@@ -57,9 +57,9 @@ namespace MazeRace
 
         // Stuff to support pausing the thread. This is needed when any instance to creating loading
         // thousands of instances are needed so the device doesn't get overloaded and lock up
-        private bool m_RequestRenderThreadPause = false;
-        private bool m_bRequestRenderThreadResume = false;
-        private bool m_bRenderThreadIsPausing = false;
+        private volatile bool m_RequestRenderThreadPause = false;
+        private volatile bool m_bRequestRenderThreadResume = false;
+        private volatile bool m_bRenderThreadIsPausing = false;
 
         public MazeRaceGame()
         {
@@ -197,8 +197,7 @@ namespace MazeRace
             //
 
             // Get time since we last tocked CPU frame timing
-            ulong now = (ulong)DateTime.UtcNow.Millisecond + (ulong)DateTime.UtcNow.Second * 1000
-                + (ulong)DateTime.UtcNow.Minute * 1000 * 60 + (ulong)DateTime.UtcNow.Hour * 1000 * 60 * 60;
+            ulong now = (ulong)(DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond);
             float deltaMilliSeconds = (float)(now - m_LastUpdateTime);
 
             // CPU delta milliseconds is the TIME ON CPU since last tock of CPU frame end so we
@@ -310,7 +309,8 @@ namespace MazeRace
         public void PauseRenderThread()
         {
             m_RequestRenderThreadPause = true;
-            while (!m_bRenderThreadIsPausing)
+            // wait until the render thread has taken this request, not an earlier one
+            while (m_RequestRenderThreadPause || !m_bRenderThreadIsPausing)
             {
                 Thread.Sleep(10);
             }
@@ -384,8 +384,7 @@ namespace MazeRace
                     GameEntity.s_CurrentRenderReadIndex = (int)m_NewestRenderDataIndex;
 
                     // Get time since we last tocked rendering frame timing
-                    ulong now = (ulong)DateTime.UtcNow.Millisecond + (ulong)DateTime.UtcNow.Second * 1000
-                        + (ulong)DateTime.UtcNow.Minute * 1000 * 60 + (ulong)DateTime.UtcNow.Hour * 1000 * 60 * 60;
+                    ulong now = (ulong)(DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond);
                     float deltaMilliSeconds = (float)(now - m_LastRenderTime);
                     deltaMilliSeconds = MathHelper.Clamp(deltaMilliSeconds, c_minTimeStep, c_maxRenderTimeStep);
 
