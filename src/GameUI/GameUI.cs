@@ -275,7 +275,7 @@ namespace MazeRace
                     if (editType == MenuEditType.Select || editType == MenuEditType.Back)
                     {
                         m_ActiveUI = UIType.MainMenu;
-                        m_MenuSelection = 0;
+                        newMenuSelection = 0;
                         m_bPlayNavSound = true;
                     }
                     break;
@@ -283,7 +283,7 @@ namespace MazeRace
                     if (editType == MenuEditType.Back)
                     {
                         m_ActiveUI = UIType.MainMenu;
-                        m_MenuSelection = 0;
+                        newMenuSelection = 0;
                         m_bPlayNavSound = true;
                     }
                     else if (editType == MenuEditType.Select)
@@ -292,7 +292,7 @@ namespace MazeRace
                         if (m_StoryPage > 5)
                         {
                             m_ActiveUI = UIType.MainMenu;
-                            m_MenuSelection = 0;
+                            newMenuSelection = 0;
                             m_StoryPage = 1;
                         }
                         m_bPlaySelSound = true;
@@ -316,7 +316,7 @@ namespace MazeRace
                     if (editType == MenuEditType.Back)
                     {
                         m_ActiveUI = m_bReturnToPauseMenu ? UIType.PauseMenu : UIType.MainMenu;
-                        m_MenuSelection = 0;
+                        newMenuSelection = 0;
                         m_bPlayNavSound = true;
                     }
                     else if (editType == MenuEditType.Select)
@@ -325,7 +325,7 @@ namespace MazeRace
                         if (m_InstructionsPage > 8)
                         {
                             m_ActiveUI = m_bReturnToPauseMenu ? UIType.PauseMenu : UIType.MainMenu;
-                            m_MenuSelection = 0;
+                            newMenuSelection = 0;
                             m_InstructionsPage = 1;
                         }
                         m_bPlaySelSound = true;
@@ -1280,7 +1280,7 @@ namespace MazeRace
                     GameGlobals.g_SpriteBatch.DrawString(m_ScoreFont, text, TextPos,
                         Color.LightSkyBlue, 0, Vector2.Zero, m_FontScale, SpriteEffects.None, 0);
 
-                    yMenuLower = yMenuLower + (int)(textSize.Y * m_FontScale.Y);
+                    yMenuLower = yMenuLower + (int)(textSize.Y);
                 }
             }
         }
@@ -1741,7 +1741,7 @@ namespace MazeRace
                 GameGlobals.g_SpriteBatch.DrawString(FontToUse, text, TextPos,
                     (i == 0) ? Color.LightSkyBlue : Color.White, 0, Vector2.Zero, m_FontScale, SpriteEffects.None, 0);
 
-                yPos = yPos + (int)(textSize.Y * m_FontScale.Y);
+                yPos = yPos + (int)(textSize.Y);
             }
 
             AddPushButtonText("PUSH BUTTON TO RETURN TO MENU");

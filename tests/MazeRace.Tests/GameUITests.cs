@@ -50,15 +50,15 @@ namespace MazeRace.Tests
                 Press(run, "A", 2);
                 run.WaitUntil(() => Ui == GameUI.UIType.MainMenu);
 
-                // Story: five pages (the cursor stays on the entry left)
-                Press(run, "DPadDown", 2);
+                // Story: five pages (leaving a page puts the cursor back on the first entry)
+                Press(run, "DPadDown", 3);
                 Press(run, "A");
                 run.WaitUntil(() => Ui == GameUI.UIType.Story);
                 Press(run, "A", 5);
                 run.WaitUntil(() => Ui == GameUI.UIType.MainMenu);
 
                 // Credits, left with B
-                Press(run, "DPadDown", 2);
+                Press(run, "DPadDown", 5);
                 Press(run, "A");
                 WaitForLines(run, 0, "Credits\nprogramming, design and music by TOBIAS RENWICK\n" +
                     "additional code from MICROSOFT'S XNA SAMPLES and ZIGGYWARE\n \nIntro narrated by Nora Castellan\n" +
@@ -71,7 +71,7 @@ namespace MazeRace.Tests
 
                 // Replay Intro runs the story again until Start skips it
                 int mark = run.Output.Length;
-                Press(run, "DPadUp", 3);
+                Press(run, "DPadDown", 2);
                 Press(run, "A");
                 WaitForLines(run, mark, "Press START to skip");
                 Assert.True(GameGlobals.g_GameObject.IsLoadingStoryInProgress());
@@ -145,14 +145,14 @@ namespace MazeRace.Tests
                 Press(run, "A");
                 run.WaitUntil(() => Status == GameStatus.StatusType.Cleaning, 3000);
 
-                // pause again: Instructions, B returns to the pause menu (on Instructions), then End Game
+                // pause again: Instructions, B returns to the pause menu (on Resume), then End Game
                 Press(run, "Start");
                 Press(run, "DPadDown", 2);
                 Press(run, "A");
                 run.WaitUntil(() => Ui == GameUI.UIType.Instructions, 3000);
                 Press(run, "B");
                 run.WaitUntil(() => Ui == GameUI.UIType.PauseMenu, 3000);
-                Press(run, "DPadUp");
+                Press(run, "DPadDown");
                 Press(run, "A");
                 WaitForLines(run, 0, "Game Over\nGame interrupted\nCreated Hives: 0\nDestroyed Hives: 0\nDestroyed Bugs: 1\n" +
                     "Infestations removed: 0\nCompletion Bonus: 0\nLevel Score: 300\nTotal Score: 300");
