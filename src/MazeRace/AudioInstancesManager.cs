@@ -123,10 +123,11 @@ namespace MazeRace.Utilities
                     {
                         for (int slot = 0; slot < m_MaxActualSounds; ++slot)
                         {
-                            if (distance < m_SoundInstances[slot].distance)
+                            // evict the farthest sound that is farther than this one
+                            if (distance < m_SoundInstances[slot].distance
+                                && (bestSlot < 0 || m_SoundInstances[slot].distance > m_SoundInstances[bestSlot].distance))
                             {
                                 bestSlot = slot;
-                                break;
                             }
                         }
                     }

@@ -81,17 +81,19 @@ namespace MazeRace.Biohazard
 							if (count >= c_GrowthDrainCount)
 							{
 								// We already have the maximum amount of growths connected, 
-								// let's see if this new one is closer to a machine than any of them.
-								for (int i = 0; i < c_GrowthDrainCount; i++)
+								// let's see if this new one is closer to a machine than the farthest of them.
+								int farthest = 0;
+								for (int i = 1; i < c_GrowthDrainCount; i++)
 								{
-									if (dist < m_GrowthDist[i])
-									{
-										// This growth is closer than the one we already got.
-										// Replace old one:
-										m_DrainingGrowths[i] = growth;
-										m_GrowthDist[i] = dist;
-										break;
-									}
+									if (m_GrowthDist[i] > m_GrowthDist[farthest])
+										farthest = i;
+								}
+								if (dist < m_GrowthDist[farthest])
+								{
+									// This growth is closer than the one we already got.
+									// Replace old one:
+									m_DrainingGrowths[farthest] = growth;
+									m_GrowthDist[farthest] = dist;
 								}
 							}
 							else
