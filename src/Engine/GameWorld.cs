@@ -90,7 +90,7 @@ namespace MazeRace
             // For custom render targets: override viewport settings
             m_OverrideViewPort = new Viewport();
             m_OverrideViewPort.X = parentViewport.X;
-            m_OverrideViewPort.Y = parentViewport.X;
+            m_OverrideViewPort.Y = parentViewport.Y;
             m_OverrideViewPort.Width = parentViewport.Width;
             m_OverrideViewPort.Height = parentViewport.Height;
             m_OverrideViewPort.MaxDepth = parentViewport.MaxDepth;
@@ -256,7 +256,10 @@ namespace MazeRace
                     if (bFileExists)
                         fileStream = File.OpenRead(path);
                     else
+                    {
+                        container.Dispose();
                         return;
+                    }
 
                     // Read the data from the file.                                      
                     BinaryReader binReader = new BinaryReader(fileStream);
@@ -278,11 +281,13 @@ namespace MazeRace
                         }
                     }
                 }
-                catch (EndOfStreamException)
+                catch (Exception e)
                 {
                     if (fileStream != null)
                         fileStream.Close();
                     container.Dispose();
+                    if (!(e is EndOfStreamException))
+                        throw;
                     return;
                 }
             }
