@@ -365,8 +365,7 @@ namespace MazeRace
 						m_TutorialMessageTimer = c_TutorialMessageTime;
 					}
 					else
-						if (m_TutorialMessageTimer < 0)
-						return null;
+						return m_LastTutorialPage;	// page 4 stays until its time is up
 
 					m_LastTutorialPage = "t5";
 					return m_LastTutorialPage;

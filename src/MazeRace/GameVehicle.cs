@@ -448,7 +448,8 @@ namespace MazeRace
                         GetCurrAbsoluteBoneTransform(camera.BoneIndex) :
                         Matrix.Identity;
 
-                float percentDistFromObstruction = 1.0f - (totalDisplacement.Length() / camBoneTransform.Translation.Length());
+                float camBoneDistance = camBoneTransform.Translation.Length();
+                float percentDistFromObstruction = camBoneDistance > 0.0f ? 1.0f - (totalDisplacement.Length() / camBoneDistance) : 1.0f;
 
                 Vector3 newLookAt = Translation;
                 newLookAt.Y += (percentDistFromObstruction * (float) c_PlayerCamLookAtYOffset);

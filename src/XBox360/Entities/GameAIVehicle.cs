@@ -136,10 +136,10 @@ namespace MazeRace
                 if (!m_Crashing && !m_Destroying)
                 {
                     GameGlobals.g_GameStatus.ScoreAIDestruction(this, Translation);
-                }
 
-                m_Crashing = true;
-                m_CrashRotationMatrix = Matrix.Identity;
+                    m_Crashing = true;
+                    m_CrashRotationMatrix = Matrix.Identity;
+                }
             }
         }
         public virtual void Destroy()

@@ -278,7 +278,7 @@ namespace MazeRace.Biohazard
             }
 
             int hatches = 0;
-            for (int i = 0; i < m_ActiveInstances - 1; ++i)
+            for (int i = 0; i < m_ActiveInstances; ++i)
             {
                 if (m_InstanceDead[i] == false && m_HatchingScale[i] > 1.0f)
                 {
