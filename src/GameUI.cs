@@ -460,19 +460,19 @@ namespace MazeRace
                                     ++GameGlobals.g_GameStatus.Difficulty;
                                     m_bPlayNavSound = true;
                                 }
-                                if (GameGlobals.g_GameStatus.Difficulty < 1)
+                                if (GameGlobals.g_GameStatus.Difficulty < GameStatus.c_MinDifficulty)
                                 {
-                                    GameGlobals.g_GameStatus.Difficulty = 1;
+                                    GameGlobals.g_GameStatus.Difficulty = GameStatus.c_MinDifficulty;
                                 }
-                                else if (GameGlobals.g_GameStatus.Difficulty > 10)
+                                else if (GameGlobals.g_GameStatus.Difficulty > GameStatus.c_MaxDifficulty)
                                 {
-                                    GameGlobals.g_GameStatus.Difficulty = 10;
+                                    GameGlobals.g_GameStatus.Difficulty = GameStatus.c_MaxDifficulty;
                                 }
                                 newMenuSelection = m_MenuSelection;
                                 break;
                             case 3:
                                 bool bFixedSequence = (GameGlobals.g_GameStatus.GameMode == (int)GameStatus.s_GameModeValues.Sequence);
-                                int SequenceMax = bFixedSequence ? 100 : 10000;
+                                int SequenceMax = bFixedSequence ? GameStatus.c_MaxSequenceNumber : GameStatus.c_MaxRandomSeed;
                                 if (editType == MenuEditType.Left)
                                 {
                                     int p = m_WasHoldingLeft / 5;
@@ -1188,7 +1188,7 @@ namespace MazeRace
                 menu[3] = null;
                 if (renderData.gameMode == (int)GameStatus.s_GameModeValues.Sequence)
                 {
-                    menu[3] = String.Format("{0}{1} of {2}", "Sequence Number ", renderData.sequence.ToString(), 100);
+                    menu[3] = String.Format("{0}{1} of {2}", "Sequence Number ", renderData.sequence.ToString(), GameStatus.c_MaxSequenceNumber);
                 }
             }
 
