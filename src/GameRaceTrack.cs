@@ -535,7 +535,7 @@ namespace MazeRace
             m_MazeData = new MazeInfo[block.GetLength(0), block.GetLength(1)];
             ((GameRaceTrackRenderData)m_RenderFillData).mazeData = new GameRaceTrackRenderData.MazeInfo[block.GetLength(0), block.GetLength(1)];
             int k;
-            for (k = 0; k < 10; k++)
+            for (k = 0; k < c_RenderCloneListSize; k++)
             {
                 ((GameRaceTrackRenderData)GetRenderDataClone(k)).mazeData = new GameRaceTrackRenderData.MazeInfo[
                     block.GetLength(0), block.GetLength(1)];
@@ -551,7 +551,7 @@ namespace MazeRace
                 {
                     m_MazeData[i, j] = new MazeInfo();
                     ((GameRaceTrackRenderData)m_RenderFillData).mazeData[i, j] = new GameRaceTrackRenderData.MazeInfo();
-                    for (k = 0; k < 10; k++)
+                    for (k = 0; k < c_RenderCloneListSize; k++)
                     {
                         ((GameRaceTrackRenderData)GetRenderDataClone(k)).mazeData[i, j] = new GameRaceTrackRenderData.MazeInfo();
                     }
@@ -578,7 +578,7 @@ namespace MazeRace
                 tpos.x = GameGlobals.g_Random.Next(m_MazeData.GetLength(0));
                 tpos.z = GameGlobals.g_Random.Next(m_MazeData.GetLength(1));
 
-                if (tpos.x == 1 && tpos.z == 1)
+                if (tpos.x == c_StartTileX && tpos.z == c_StartTileZ)
                     continue;
 
                 bool bTry = false;
@@ -653,7 +653,7 @@ namespace MazeRace
                         }
                     }
 
-                    if (i == 1 && j == 1)
+                    if (i == c_StartTileX && j == c_StartTileZ)
                         typeIndex = 0;
 
                     m_MazeData[i, j].m_ModelIndex = typeIndex;
