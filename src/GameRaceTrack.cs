@@ -709,10 +709,10 @@ namespace MazeRace
 
             // now we have information on the model placements.  Next we want to use a recursive algorithm
             // to determine how close each maze square is to the exit (for rubber banding of AI racers)
-            int rooty = destX;
-            int rootx = destZ;
-            m_MazeData[rooty, rootx].m_NavigationScore = 1;
-            RecurseNavigationScoreCalculation(rooty, rootx, m_MazeData[rooty, rootx].m_NavigationScore);
+            int rootX = destX;
+            int rootZ = destZ;
+            m_MazeData[rootX, rootZ].m_NavigationScore = 1;
+            RecurseNavigationScoreCalculation(rootX, rootZ, m_MazeData[rootX, rootZ].m_NavigationScore);
 
             // now identify all of the dead ends
             for (i = 0; i < m_MazeData.GetLength(0); i++)
@@ -904,12 +904,12 @@ namespace MazeRace
                     if (x >= 0 && x < m_MazeData.GetLength(0)
                         && z >= 0 && z < m_MazeData.GetLength(1))
                     {
-                        GameModelEntity obj = m_FloorBaseModel;
+                        GameModelEntity trackModel = m_FloorBaseModel;
                         if (m_MazeData[x, z].m_IsWall)
-                            obj = m_WallBaseModel;
+                            trackModel = m_WallBaseModel;
                         
-                        obj.Transform = GetPlacementFromMazeIndices(x, z, false);
-                        if (CheckModelCollision(obj, otherModel, x, z))
+                        trackModel.Transform = GetPlacementFromMazeIndices(x, z, false);
+                        if (CheckModelCollision(trackModel, otherModel, x, z))
                             return;
                     }
                 }
@@ -922,20 +922,20 @@ namespace MazeRace
                         && z >= 0 && z < m_MazeData.GetLength(1))
                     {
                         // check for collisions against a clutter object
-                        GameModelEntity obj = m_FloorClutterModels[m_MazeData[x, z].m_ModelIndex];
+                        GameModelEntity trackModel = m_FloorClutterModels[m_MazeData[x, z].m_ModelIndex];
                         Matrix mat = GetPlacementFromMazeIndices(x, z, false);
                         if (m_MazeData[x, z].m_IsWall)
-                            obj = m_WallClutterModels[m_MazeData[x, z].m_ModelIndex];
+                            trackModel = m_WallClutterModels[m_MazeData[x, z].m_ModelIndex];
 
-                        obj.Transform = mat;
-                        if (CheckModelCollision(obj, otherModel, x, z))
+                        trackModel.Transform = mat;
+                        if (CheckModelCollision(trackModel, otherModel, x, z))
                             return;
 
                         if (m_MazeData[x, z].m_CeilingIndex >= 0)
                         {
-                            obj = m_CeilingClutterModels[m_MazeData[x, z].m_CeilingIndex];
-                            obj.Transform = mat;
-                            if (CheckModelCollision(obj, otherModel, x, z))
+                            trackModel = m_CeilingClutterModels[m_MazeData[x, z].m_CeilingIndex];
+                            trackModel.Transform = mat;
+                            if (CheckModelCollision(trackModel, otherModel, x, z))
                                 return;
                         }
 
@@ -1115,14 +1115,14 @@ namespace MazeRace
                                 incZ = 0;
                                 break;
                         }
-                        for (int shortAxis = tpos.x - 1; shortAxis <= tpos.x + 1; shortAxis++)
+                        for (int tileX = tpos.x - 1; tileX <= tpos.x + 1; tileX++)
                         {
-                            for (int longAxis = tpos.z - 1; longAxis <= tpos.z + 1; longAxis++)
+                            for (int tileZ = tpos.z - 1; tileZ <= tpos.z + 1; tileZ++)
                             {
                                 
                             
-                            int x = shortAxis;
-                            int z = longAxis;
+                            int x = tileX;
+                            int z = tileZ;
                                 if (x >= 0 && x < sizeX
                                         && z >= 0 && z < sizeZ
                                         && !rendData.mazeData[x, z].bIsWall)
@@ -1363,11 +1363,11 @@ namespace MazeRace
         public override void SetRenderData()
         {
             GameRaceTrackRenderData rendData = (GameRaceTrackRenderData)m_RenderFillData;
-            int j = m_MazeData.GetLength(0);
-            int k = m_MazeData.GetLength(1);
-            for (int i0 = 0; i0 < j; i0++)
+            int sizeX = m_MazeData.GetLength(0);
+            int sizeZ = m_MazeData.GetLength(1);
+            for (int i0 = 0; i0 < sizeX; i0++)
             {
-                for (int j0 = 0; j0 < k; j0++)
+                for (int j0 = 0; j0 < sizeZ; j0++)
                 {
                     rendData.mazeData[i0, j0].bIsWall = m_MazeData[i0, j0].m_IsWall;
                     rendData.mazeData[i0, j0].bContainsAmbient = m_MazeData[i0, j0].m_bContainsAmbient;
