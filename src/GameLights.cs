@@ -136,7 +136,7 @@ namespace MazeRace
 				m_TempPointLightDist[dst] = (camPos - m_TempPointLightPosBuffer[dst]).Length();
 			}
 
-			for (int src = 0; src < c_PointLightCount; src++)
+			for (int slot = 0; slot < c_PointLightCount; slot++)
 			{
 				float minDist = 100000.0f;
 				int minDstIndex = -1;
@@ -151,8 +151,8 @@ namespace MazeRace
 
 				if (minDstIndex >= 0)
 				{
-					m_PointLightsOn[src] = 1;
-					m_PointLightPositions[src] = m_TempPointLightPosBuffer[minDstIndex];
+					m_PointLightsOn[slot] = 1;
+					m_PointLightPositions[slot] = m_TempPointLightPosBuffer[minDstIndex];
 					m_TempPointLightDist[minDstIndex] = 100000.0f; // Kinda hacky but it works :-/
 				}
 			}
