@@ -37,8 +37,8 @@ namespace MazeRace
         {
             GameModelEntityRenderData clone = (GameModelEntityRenderData)base.Clone();
             clone.transform = transform;
-            int num = absBoneTransforms.Count();
-            for (int i = 0; i < num; i++)
+            int count = absBoneTransforms.Count();
+            for (int i = 0; i < count; i++)
             {
                 clone.absBoneTransforms[i] = absBoneTransforms[i];
             }
@@ -73,20 +73,20 @@ namespace MazeRace
             GameDashboardRenderData clone = (GameDashboardRenderData)base.Clone();
             clone.dashdata = dashdata;
 
-            int num = ambients.Count();
-            for (int i = 0; i < num; i++)
+            int count = ambients.Count();
+            for (int i = 0; i < count; i++)
             {
                 clone.ambients[i].position = ambients[i].position;
                 clone.ambients[i].status = ambients[i].status;
             } 
-            num = bugInfo.Count();
-            for (int i = 0; i < num; i++)
+            count = bugInfo.Count();
+            for (int i = 0; i < count; i++)
             {
                 clone.bugInfo[i].position = bugInfo[i].position;
                 clone.bugInfo[i].status = bugInfo[i].status;
             }
-            num = hiveInfo.Count();
-            for (int i = 0; i < num; i++)
+            count = hiveInfo.Count();
+            for (int i = 0; i < count; i++)
             {
                 clone.hiveInfo[i].position = hiveInfo[i].position;
                 clone.hiveInfo[i].status = hiveInfo[i].status;
