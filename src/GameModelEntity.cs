@@ -272,7 +272,7 @@ namespace MazeRace
 
                 // create initial clones for slice threading
                 ((GameModelEntityRenderData)m_RenderFillData).absBoneTransforms = new Matrix[m_XnaModel.Bones.Count<ModelBone>()]; 
-                for (int i = 0; i < 10; i++)          
+                for (int i = 0; i < c_RenderCloneListSize; i++)          
                 {
                     ((GameModelEntityRenderData)GetRenderDataClone(i)).absBoneTransforms = new Matrix[m_XnaModel.Bones.Count<ModelBone>()];
                 }
