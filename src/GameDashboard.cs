@@ -726,8 +726,8 @@ namespace MazeRace
                 m_MazeScaleTarget.RestoreRenderTarget();
 
 
-                Vector2 scale = new Vector2(1.0f, 1.0f);
-                scale = scale * (m_DashboardTextureSize / (float)c_MapBlinkTime);
+                Vector2 scale = new Vector2(c_XScale, c_YScale);
+                scale = scale * (m_DashboardTextureSize / c_MapBlinkTime);
 
 
                 /*
