@@ -139,9 +139,7 @@ namespace MazeRace
 		public float GetBugDifficulty() {
             float bugMinDiff = c_BugMinDifficulty, bugMaxDiff = c_BugMaxDifficulty;
             float fast_diff = c_MaxDifficulty - 1;
-			float f = bugMinDiff + (bugMaxDiff - bugMinDiff) / fast_diff * (Difficulty-1);
-
-			return f;
+			return bugMinDiff + (bugMaxDiff - bugMinDiff) / fast_diff * (Difficulty-1);
 		}
 
 		public float GetBugSpawnTime() {
@@ -165,9 +163,7 @@ namespace MazeRace
 		public float GetGrowthEnergyDistance() {
 			float fast_diff = 450 - 250;
 			float fast_dur = c_MaxDifficulty - 1;
-			float m = c_MaxGrowthDistance - fast_diff / fast_dur * (m_Difficulty - 1);
-
-			return m;
+			return c_MaxGrowthDistance - fast_diff / fast_dur * (m_Difficulty - 1);
 		}
 
 		public float GetBoostUseFactor() {
@@ -178,9 +174,7 @@ namespace MazeRace
 			float min = c_MinBoostRestoreFactor, max = c_MaxBoostRestoreFactor;
 			float fast_diff = max - min;
 			float fast_dur = c_MaxDifficulty - 1;
-			float m = max - fast_diff / fast_dur * (m_Difficulty - 1);
-
-			return m;
+			return max - fast_diff / fast_dur * (m_Difficulty - 1);
 		}
 
 		public float GetPlayerVehicleDamageFactor() {
