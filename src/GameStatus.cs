@@ -161,7 +161,7 @@ namespace MazeRace
 		}
 
 		public float GetGrowthEnergyDistance() {
-			float fast_diff = 450 - 250;
+			float fast_diff = c_MaxGrowthDistance - c_MinGrowthDistance;
 			float fast_dur = c_MaxDifficulty - 1;
 			return c_MaxGrowthDistance - fast_diff / fast_dur * (m_Difficulty - 1);
 		}
