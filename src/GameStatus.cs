@@ -678,12 +678,12 @@ namespace MazeRace
                     GameGlobals.g_Track.GetMazeData();
                     int n_machines = GameGlobals.g_BiohazardMgr.GetMachines().Count;
 					int max_infestation = n_machines * 3 * m_ExcessGrowthFactor;
-					if (max_infestation > (c_MaxSequenceNumber-10))
-						max_infestation = c_MaxSequenceNumber-10;
+					if (max_infestation > (100-10))
+						max_infestation = 100-10;
 
-					m_CurrGameStats.infestationPercent = (c_MaxSequenceNumber * m_CurrGameStats.infestation) / max_infestation;
+					m_CurrGameStats.infestationPercent = (100 * m_CurrGameStats.infestation) / max_infestation;
 
-					bool bAlarm = m_CurrGameStats.infestationPercent >= c_MaxSequenceNumber-10;
+					bool bAlarm = m_CurrGameStats.infestationPercent >= 100-10;
 					GameGlobals.g_BiohazardMgr.SetAlarm(bAlarm);
 					GameGlobals.g_Lights.SetAlarm(bAlarm);
 
@@ -699,7 +699,7 @@ namespace MazeRace
 					m_CurrGameStats.level_and_diff = CalcLevelAndDiff(m_Level, m_Difficulty);
 
                     bool won = (m_CurrGameStats.machinesPercent >= 100f && m_CurrGameStats.activeHives == 0 && m_CurrGameStats.activeBugs == 0);
-                    bool railyard = (m_CurrGameStats.infestationPercent >= c_MaxSequenceNumber);
+                    bool railyard = (m_CurrGameStats.infestationPercent >= 100);
 					bool death = (GameGlobals.g_World.GetPlayerVehicle().Damage > 1.0f);
 					bool cleared = (m_CurrGameStats.infestation == 0 && 
 									!GameGlobals.g_BiohazardMgr.IsPlayerTransportingGrowth() &&
