@@ -699,13 +699,13 @@ namespace MazeRace
 					m_CurrGameStats.level_and_diff = CalcLevelAndDiff(m_Level, m_Difficulty);
 
                     bool won = (m_CurrGameStats.machinesPercent >= 100f && m_CurrGameStats.activeHives == 0 && m_CurrGameStats.activeBugs == 0);
-                    bool railyard = (m_CurrGameStats.infestationPercent >= 100);
+                    bool infestationExceeded = (m_CurrGameStats.infestationPercent >= 100);
 					bool death = (GameGlobals.g_World.GetPlayerVehicle().Damage > 1.0f);
 					bool cleared = (m_CurrGameStats.infestation == 0 && 
 									!GameGlobals.g_BiohazardMgr.IsPlayerTransportingGrowth() &&
 									m_CurrGameStats.activeHives == 0 &&
 									m_CurrGameStats.activeBugs == 0);
-					if (won || railyard || death || cleared || m_bPlayerExit) {
+					if (won || infestationExceeded || death || cleared || m_bPlayerExit) {
 						m_LastLevelStats.levelCompletionBonus = 0;
 						{
 							int level, diff;
@@ -733,10 +733,10 @@ namespace MazeRace
 							GameGlobals.g_GameUI.LevelComplete();
 							AdvanceToNextLevel();
 						}
-						else if (railyard || death || cleared || m_bPlayerExit) {
+						else if (infestationExceeded || death || cleared || m_bPlayerExit) {
 							GameUI.GameOverReason reason = GameUI.GameOverReason.None;
 							if (death) reason = GameUI.GameOverReason.ShipDestroyed;
-							if (railyard) reason = GameUI.GameOverReason.InfestationLimitExceeded;
+							if (infestationExceeded) reason = GameUI.GameOverReason.InfestationLimitExceeded;
 							if (cleared) reason = GameUI.GameOverReason.NoGrowthsLeft;
 							if (m_bPlayerExit) reason = GameUI.GameOverReason.PlayerExited;
 
