@@ -346,11 +346,7 @@ namespace MazeRace.Biohazard
                 if (!m_Bugs[i].Active)
                 {
                     m_Bugs[i].Transform = hive.Transform;
-                    Vector3 hp;
-
-                    hp = m_Bugs[i].Translation;
-
-                    m_Bugs[i].SetStartingLocation(hp);
+                    m_Bugs[i].SetStartingLocation(m_Bugs[i].Translation);
                     m_Bugs[i].SetHive(hive);
                     m_Bugs[i].Active = true;
                     m_Bugs[i].Difficulty = GameGlobals.g_GameStatus.GetBugDifficulty();
