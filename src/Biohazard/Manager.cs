@@ -498,7 +498,7 @@ namespace MazeRace.Biohazard
             }
 
             m_MachineAudioInstances = new AudioInstancesManager("MachineOn", 2);
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < GameStatus.c_MaxMachines; i++)
             {
                 m_MachineAudioInstances.AddInstance();
             }
@@ -551,7 +551,7 @@ namespace MazeRace.Biohazard
                         bool draw = false;
 
                         // Vehicle will be in final element position of growths array
-                        if (j >= 3)
+                        if (j >= Machine.c_GrowthDrainCount)
                         {
                             if (machine == GameGlobals.g_World.GetPlayerVehicle().GetRapairingMachine())
                             {
@@ -619,7 +619,7 @@ namespace MazeRace.Biohazard
                 }
             }
 
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < GameStatus.c_MaxMachines; i++)
             {
                 Machine machine = (i < m_Machines.Count) ? m_Machines[i] : null;
 
