@@ -113,7 +113,7 @@ namespace MazeRace.Biohazard
 				}
 
 				UpdateMazeData(count);
-				m_EffectivenessPercent = (1.0f/3.0f) * 100 * count;
+				m_EffectivenessPercent = (1.0f/c_GrowthDrainCount) * 100 * count;
 
 				m_CheckTimer = 0;
 			}
