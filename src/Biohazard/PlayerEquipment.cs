@@ -412,7 +412,7 @@ namespace MazeRace.Biohazard
 
             if (m_LightRayOn)
             { 
-                float pitch = (float)m_LightRayTimer / 20.0f;
+                float pitch = m_LightRayTimer / 20.0f;
                 pitch -= 5.0f;
                 if (pitch > 5.0f)
                 {
