@@ -224,7 +224,7 @@ namespace MazeRace.Biohazard
             {
                 m_TimeTillBugSpawn = GameGlobals.g_GameStatus.GetBugSpawnTime();
 
-                if ((m_ActiveBugs < 3) && GameGlobals.g_BiohazardMgr.SpawnBug(this))
+                if ((m_ActiveBugs < Manager.c_MaxBugsPerHive) && GameGlobals.g_BiohazardMgr.SpawnBug(this))
                 {
                     m_ActiveBugs++;
                 }
