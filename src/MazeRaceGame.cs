@@ -90,14 +90,14 @@ namespace MazeRace
             DisplayMode desktopDisplayMode = GraphicsAdapter.DefaultAdapter.CurrentDisplayMode;
             float desktopWidth = desktopDisplayMode.Width;
             float desktopHeight = GraphicsAdapter.DefaultAdapter.CurrentDisplayMode.Height;
-            float aspectRatio = (float)desktopWidth / desktopHeight;
+            float aspectRatio = desktopWidth / desktopHeight;
 
             // 24-inch: 16:9 aspect ratio
             if (aspectRatio > 1.5)
             {
                 // For the base XBox 360, the native/default backbuffer is 1280x720 and the
                 // TV returns default general HDMI/VGA desktop of 1360x768
-                if ((int)desktopDisplayMode.Width > 1200)
+                if (desktopDisplayMode.Width > 1200)
                 {
                     // iXBox emulation gives 1100 and actual XDK does 1152
                     desktopWidth = 1152;
@@ -381,7 +381,7 @@ namespace MazeRace
                 }
                 else
                 {
-                    GameEntity.s_CurrentRenderReadIndex = (int)m_NewestRenderDataIndex;
+                    GameEntity.s_CurrentRenderReadIndex = m_NewestRenderDataIndex;
 
                     // Get time since we last tocked rendering frame timing
                     ulong now = (ulong)(DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond);
