@@ -452,7 +452,7 @@ namespace MazeRace
                 float percentDistFromObstruction = camBoneDistance > 0.0f ? 1.0f - (totalDisplacement.Length() / camBoneDistance) : 1.0f;
 
                 Vector3 newLookAt = Translation;
-                newLookAt.Y += (percentDistFromObstruction * (float) c_PlayerCamLookAtYOffset);
+                newLookAt.Y += (percentDistFromObstruction * c_PlayerCamLookAtYOffset);
                 camera.LookAt = newLookAt;
             }
         }
