@@ -209,8 +209,7 @@ namespace MazeRace
                 m_CollisionStuckLocation = Translation;
 
                 if (m_CollisionStuckTimer > 50.0f) {
-                    Vector3 trans = Translation + (m_OriginalCollisionNormal / 10.0f);
-                    Translation = trans;
+                    Translation = Translation + (m_OriginalCollisionNormal / 10.0f);
                 }
             }
             else {
