@@ -90,11 +90,10 @@ namespace MazeRace
         public bool UpdateLoadStory()
         {
             var now = DateTime.UtcNow;
-            var is_pc_time = now.Millisecond +
+            var frame_time = now.Millisecond +
                 (now.Second * 1000) +
                 (now.Minute * 1000 * 60)
                 + (now.Hour * 1000 * 60 * 60);
-            var frame_time = is_pc_time;
 
 
             float deltaMiliseconds = (float)(frame_time - m_FrameTime);
