@@ -96,7 +96,7 @@ namespace MazeRace
                 + (now.Hour * 1000 * 60 * 60);
 
 
-            float deltaMiliseconds = (float)(frame_time - m_FrameTime);
+            float deltaMiliseconds = frame_time - m_FrameTime;
 
 
             // no step on the first frame, nor when the clock passes midnight
