@@ -188,7 +188,7 @@ namespace MazeRace
             Vector3 prevLoc;
             float newRadius;
             GameModelEntity.AILocationData newLocAI;
-            Vector3 newLocPos, travelDirection;
+            Vector3 travelDirection;
             Matrix aiWorld;
 
             aiWorld = Transform;
@@ -215,13 +215,13 @@ namespace MazeRace
                 //apply traffic rules to new target position
                 prevLoc = lastTravelTo;
                 lastTravelTo = ApplyTrafficRulesToNewTravelTarget(newLocAI, oldPos);
-                newLocPos = lastTravelTo - prevLoc;
-                if (newLocPos.Length() < 1.0f)
+                travelDirection = lastTravelTo - prevLoc;
+                if (travelDirection.Length() < 1.0f)
                 {
-                    newLocPos = Transform.Forward;
+                    travelDirection = Transform.Forward;
                 }
-                newLocPos.Normalize();
-                tilepos = GameAINavigation.GetNextTile(lastTravelTo, newLocPos, m_bCanPassClosedGates, m_bWantsToAvoidPlayer, ref m_bAmbientDirection);
+                travelDirection.Normalize();
+                tilepos = GameAINavigation.GetNextTile(lastTravelTo, travelDirection, m_bCanPassClosedGates, m_bWantsToAvoidPlayer, ref m_bAmbientDirection);
 
                 m_SplineTargetsPos[i] = lastTravelTo;
                 oldPos = lastTravelTo;
