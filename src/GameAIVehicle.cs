@@ -40,7 +40,7 @@ namespace MazeRace
         private float m_MaxSpeed = s_AIMinSpeed;
         private float m_RacerVerticalOffsetFactor;
         private bool m_bSmokeTrailEnabled;
-        private float m_SplineSegmentDistance = c_CollisionStopTime;
+        private float m_SplineSegmentDistance = 1000.0f;
         private float m_CollisionStopTimer;
         private float m_DestroyEffectTimer;
         protected bool m_bWantsToAvoidPlayer;
@@ -70,8 +70,8 @@ namespace MazeRace
         {
             DrawPriority = DrawPriorityFlags.DistantWorld;
             MakeAmbient();
-            m_SpeedPerformanceFactor = (GameGlobals.g_Random.Next(300, 1000) / c_CollisionStopTime);
-            m_TurnPerformanceFactor = (GameGlobals.g_Random.Next(600, 1000) / c_CollisionStopTime);
+            m_SpeedPerformanceFactor = (GameGlobals.g_Random.Next(300, 1000) / 1000.0f);
+            m_TurnPerformanceFactor = (GameGlobals.g_Random.Next(600, 1000) / 1000.0f);
             m_bAmbientDirection = (GameGlobals.g_Random.Next(2) == 0) ? true : false;
 
             m_Particles = new GameParticles("AIVehicleParticles", GameParticles.ParticleType.ProjectileTrail);
@@ -229,7 +229,7 @@ namespace MazeRace
 
             m_SplineIndex = 1;
             m_SplineFactor = 0;
-            m_SplineSegmentDistance = c_CollisionStopTime;
+            m_SplineSegmentDistance = 1000.0f;
         }
 
         private Vector3 ApplyTrafficRulesToNewTravelTarget(GameModelEntity.AILocationData aiLoc, Vector3 fromPosition)
@@ -238,7 +238,7 @@ namespace MazeRace
             float spreadHorizontal = aiLoc.scale.Y;
             float spreadLateral = (aiLoc.scale.X + aiLoc.scale.Z) / 2.0f;
             spreadLateral /= 2.0f;
-            spreadLateral *= ((float)GameGlobals.g_Random.Next(500, 800) / c_CollisionStopTime);
+            spreadLateral *= ((float)GameGlobals.g_Random.Next(500, 800) / 1000.0f);
             spreadHorizontal *= 0.75f;
 
             Vector3 directionVector = aiLoc.position - fromPosition;
@@ -267,7 +267,7 @@ namespace MazeRace
             {
                 if (m_RacerVerticalOffsetFactor == 0.0f || GameGlobals.g_Random.Next(20) == 0)
                 {
-                    m_RacerVerticalOffsetFactor = GameGlobals.g_Random.Next(-500, 500) / c_CollisionStopTime;
+                    m_RacerVerticalOffsetFactor = GameGlobals.g_Random.Next(-500, 500) / 1000.0f;
                 }
                 speedRatio = m_RacerVerticalOffsetFactor;
             }
@@ -374,7 +374,7 @@ namespace MazeRace
             }
 
 
-            float turnDamping = Math.Abs(m_SplineTurnAngle) / deltaMilliSeconds * (c_DestroyEffectTime * m_TurnPerformanceFactor);
+            float turnDamping = Math.Abs(m_SplineTurnAngle) / deltaMilliSeconds * (2000.0f * m_TurnPerformanceFactor);
             if (turnDamping > 0.8f) turnDamping = 0.8f;
             float splineDamping = 1.0f - turnDamping;
             

@@ -727,7 +727,7 @@ namespace MazeRace
 
 
                 Vector2 scale = new Vector2(c_XScale, c_YScale);
-                scale = scale * (m_DashboardTextureSize / c_MapBlinkTime);
+                scale = scale * (m_DashboardTextureSize / 500.0f);
 
 
                 /*

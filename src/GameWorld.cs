@@ -598,7 +598,7 @@ namespace MazeRace
             if (m_CalcVisibilityTimer < 0.0f)
             {
                 bFastCalc = false;
-                m_CalcVisibilityTimer = c_FarClose;
+                m_CalcVisibilityTimer = 100.0f;
             }
             m_Track.CalculateVisibility(bFastCalc);
             

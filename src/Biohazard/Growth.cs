@@ -224,18 +224,18 @@ namespace MazeRace.Biohazard
                 m_ModelRenderData[i].absBoneTransforms = new Matrix[((GameModelEntityRenderData)m_RenderFillData).absBoneTransforms.Count()];
                 m_Instances[i] = Matrix.Identity;
                     
-                Vector3 RndAxis = new Vector3((float)GameGlobals.g_Random.Next(-1000, c_MinSpawnTime),
-                                              (float)GameGlobals.g_Random.Next(-1000, c_MinSpawnTime),
-                                              (float)GameGlobals.g_Random.Next(-1000, c_MinSpawnTime));
+                Vector3 RndAxis = new Vector3((float)GameGlobals.g_Random.Next(-1000, 1000),
+                                              (float)GameGlobals.g_Random.Next(-1000, 1000),
+                                              (float)GameGlobals.g_Random.Next(-1000, 1000));
                 RndAxis.Normalize();
                 float RndAngle = (float)GameGlobals.g_Random.NextDouble() * MathHelper.Pi;
                 Matrix RndRotMatrix;
                 Matrix.CreateFromAxisAngle(ref RndAxis, RndAngle, out RndRotMatrix);
                 m_ModelRenderData[i].absBoneTransforms[0] = RndRotMatrix;
 
-                Vector3 TranslationFudge = new Vector3( (float)GameGlobals.g_Random.Next(-20, c_MaxInstances), 
-                                                        (float)GameGlobals.g_Random.Next(-20, c_MaxInstances), 
-                                                        (float)GameGlobals.g_Random.Next(-20, c_MaxInstances) );
+                Vector3 TranslationFudge = new Vector3( (float)GameGlobals.g_Random.Next(-20, 20), 
+                                                        (float)GameGlobals.g_Random.Next(-20, 20), 
+                                                        (float)GameGlobals.g_Random.Next(-20, 20) );
                 
                 m_Instances[i].Translation = TranslationFudge;
             }

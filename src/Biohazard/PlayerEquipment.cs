@@ -431,7 +431,7 @@ namespace MazeRace.Biohazard
             
             if (vehicle.FiringSpray)
             {
-                float volume = m_SprayTimer / c_FireRange;
+                float volume = m_SprayTimer / 200.0f;
                 if (volume > 1.0f)
                 {
                     volume = 1.0f;
@@ -482,7 +482,7 @@ namespace MazeRace.Biohazard
 
         private float CalculateLightraySweepAngle()
         {
-            return (float)Math.Sin(m_LightRayTimer / c_FireRange) / 3;
+            return (float)Math.Sin(m_LightRayTimer / 200.0f) / 3;
         }
 
         public bool TriggerRadiationBomb()
