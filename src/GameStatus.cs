@@ -17,7 +17,7 @@ namespace MazeRace
           Cleaning,
 		  Paused }
 
-		public enum s_GameModeValues
+		public enum GameModeValues
 		{ Sequence = 0,
 		  Random = 1 }
 

@@ -355,7 +355,7 @@ namespace MazeRace
                                 {
                                     m_ActiveUI = UIType.GameMenu;
                                     m_bPlaySelSound = true;
-                                    if (GameGlobals.g_GameStatus.GameMode == (int)GameStatus.s_GameModeValues.Random)
+                                    if (GameGlobals.g_GameStatus.GameMode == (int)GameStatus.GameModeValues.Random)
                                     {
                                         GameGlobals.g_GameStatus.SetNewSequence();
                                     }
@@ -471,7 +471,7 @@ namespace MazeRace
                                 newMenuSelection = m_MenuSelection;
                                 break;
                             case 3:
-                                bool bFixedSequence = (GameGlobals.g_GameStatus.GameMode == (int)GameStatus.s_GameModeValues.Sequence);
+                                bool bFixedSequence = (GameGlobals.g_GameStatus.GameMode == (int)GameStatus.GameModeValues.Sequence);
                                 int SequenceMax = bFixedSequence ? GameStatus.c_MaxSequenceNumber : GameStatus.c_MaxRandomSeed;
                                 if (editType == MenuEditType.Left)
                                 {
@@ -675,14 +675,14 @@ namespace MazeRace
                     if (m_MenuSelection < 0)
                     {
                         m_MenuSelection = menu.Count() - 1;
-                        if (m_ActiveUI == UIType.GameMenu && GameGlobals.g_GameStatus.GameMode != (int)GameStatus.s_GameModeValues.Sequence)
+                        if (m_ActiveUI == UIType.GameMenu && GameGlobals.g_GameStatus.GameMode != (int)GameStatus.GameModeValues.Sequence)
                         {
                             m_MenuSelection = menu.Count() - 2;
                         }
                     }
                     if (m_MenuSelection >= menu.Count())
                         m_MenuSelection = 0;
-                    if (m_ActiveUI == UIType.GameMenu && GameGlobals.g_GameStatus.GameMode != (int)GameStatus.s_GameModeValues.Sequence && m_MenuSelection >= menu.Count() - 1)
+                    if (m_ActiveUI == UIType.GameMenu && GameGlobals.g_GameStatus.GameMode != (int)GameStatus.GameModeValues.Sequence && m_MenuSelection >= menu.Count() - 1)
                         m_MenuSelection = 0;
                 }
 
@@ -1175,7 +1175,7 @@ namespace MazeRace
 
             if (renderData.uiType == UIType.GameMenu)
             {
-                menu[1] = String.Format("{0}{1}", c_GameModeMenuText, renderData.gameMode == (int)GameStatus.s_GameModeValues.Sequence ? "Fixed Sequence" : "Random");
+                menu[1] = String.Format("{0}{1}", c_GameModeMenuText, renderData.gameMode == (int)GameStatus.GameModeValues.Sequence ? "Fixed Sequence" : "Random");
                 if (renderData.difficulty == 1)
                 {
                     menu[2] = String.Format("{0}{1} (Tutorial)", c_DifficultyMenuText, renderData.difficulty.ToString());
@@ -1186,7 +1186,7 @@ namespace MazeRace
                 }
                 // prepare sequence number for menu entries
                 menu[3] = null;
-                if (renderData.gameMode == (int)GameStatus.s_GameModeValues.Sequence)
+                if (renderData.gameMode == (int)GameStatus.GameModeValues.Sequence)
                 {
                     menu[3] = String.Format("{0}{1} of {2}", "Sequence Number ", renderData.sequence.ToString(), GameStatus.c_MaxSequenceNumber);
                 }
@@ -1550,10 +1550,10 @@ namespace MazeRace
                                 table = currentScore.time.ToShortTimeString();
                                 break;
                             case 6:
-                                table = currentScore.gameMode == (int)GameStatus.s_GameModeValues.Sequence ? "Fixed" : "Rand";
+                                table = currentScore.gameMode == (int)GameStatus.GameModeValues.Sequence ? "Fixed" : "Rand";
                                 break;
                             case 7:
-                                table = currentScore.gameMode == (int)GameStatus.s_GameModeValues.Sequence ? currentScore.sequence.ToString() : "-";
+                                table = currentScore.gameMode == (int)GameStatus.GameModeValues.Sequence ? currentScore.sequence.ToString() : "-";
                                 break;
 
                         }
