@@ -63,9 +63,9 @@ namespace MazeRace
             public Vector3 position;
             public int status;
         };
-        public BioHazardData[] ambients = new GameDashboardRenderData.BioHazardData[10];
-        public BioHazardData[] bugInfo = new GameDashboardRenderData.BioHazardData[8 * 3];
-        public BioHazardData[] hiveInfo = new GameDashboardRenderData.BioHazardData[8];
+        public BioHazardData[] ambients = new GameDashboardRenderData.BioHazardData[GameWorld.c_AICount];
+        public BioHazardData[] bugInfo = new GameDashboardRenderData.BioHazardData[Biohazard.Manager.c_MaxBugCount];
+        public BioHazardData[] hiveInfo = new GameDashboardRenderData.BioHazardData[Biohazard.Manager.c_MaxHiveCount];
 
 
         public override IRenderData Clone()

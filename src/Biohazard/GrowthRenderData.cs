@@ -15,9 +15,9 @@ namespace MazeRace.Biohazard
 		public Matrix[] instances;
 
 		public GrowthRenderData() {
-			this.bInstanceDead = new bool[20];
-			this.hatchingScale = new float[20];
-			this.instances = new Matrix[20];
+			this.bInstanceDead = new bool[Growth.c_MaxInstances];
+			this.hatchingScale = new float[Growth.c_MaxInstances];
+			this.instances = new Matrix[Growth.c_MaxInstances];
 		}
         public GrowthRenderData(Type renderDataType) : base(renderDataType) {
 		}
