@@ -422,6 +422,7 @@ namespace MazeRace.Biohazard
             GameRaceTrack.TilePosition currentTile;
             GameRaceTrack r = GameGlobals.g_Track;
             GameRaceTrack.MazeInfo[,] mazeData = r.GetMazeData();
+            float offset = GameRaceTrack.c_GridSize * 0.5f;
 
             m_CollisionProbe.Translation = position;
             m_CollisionProbe.HasCollided = false;
@@ -457,6 +458,14 @@ namespace MazeRace.Biohazard
                         r.CheckCollision(m_CollisionProbe);
 
                         r.GetMazeIndicesFromLocation(out infestedTile, attachPoint);
+
+                        // out of the maze a point is taken for a border wall: no open tile can follow
+                        if (attachPoint.X < -offset || attachPoint.Z < -offset
+                            || attachPoint.X > mazeData.GetLength(0) * GameRaceTrack.c_GridSize - offset
+                            || attachPoint.Z > mazeData.GetLength(1) * GameRaceTrack.c_GridSize - offset)
+                        {
+                            return false;
+                        }
                     } while (m_CollisionProbe.HasCollided || mazeData[infestedTile.x, infestedTile.z].m_IsWall);
 
                     return true;

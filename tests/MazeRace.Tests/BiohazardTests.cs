@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Xna.Framework;
 using MazeRace.Biohazard;
 using Xunit;
@@ -58,6 +60,47 @@ namespace MazeRace.Tests
             GameGlobals.g_Track.GetMazeIndicesFromLocation(out tile, position);
             Biohazard.GetGrowths()[index].Activate(position, normal, tile, false);
             return Biohazard.GetGrowths()[index];
+        }
+
+        // the random draws in a range are the given numbers, then random again
+        private class Draws : Random
+        {
+            private readonly Queue<int> m_Draws;
+
+            public Draws(params int[] draws)
+            {
+                m_Draws = new Queue<int>(draws);
+            }
+
+            public override int Next(int minValue, int maxValue)
+            {
+                return m_Draws.Count > 0 ? m_Draws.Dequeue() : base.Next(minValue, maxValue);
+            }
+        }
+
+        // J22 a bug's spray from the start tile, touching the border wall at z = 200: the probe's walk back leaves
+        // the maze through the wall and the spray makes no growth (it walked on for ever)
+        [Fact]
+        public void ASprayWhoseWalkBackLeavesTheMazeEndsWithNoGrowth()
+        {
+            using (GameRun run = GameRun.Start())
+            {
+                run.StartLevel();
+                Paused(run, () =>
+                {
+                    // the seed is put down first: while it is carried, every frame moves the probe the spray uses
+                    Biohazard.GetGrowths()[0].DropTransportHere(Ship.Translation, Vector3.Down);
+                    Thread.Sleep(100);
+                    Random random = GameGlobals.g_Random;
+                    GameGlobals.g_Random = new Draws(906, -422, 11);
+                    Vector3 direction;
+                    Task<bool> spray = Task.Run(() => Biohazard.CreateGrowth(out direction, new Vector3(562.36f, 97.64f, 202.97f)));
+                    bool ended = spray.Wait(10000);
+                    GameGlobals.g_Random = random;
+                    Assert.True(ended, "the spray's probe never stopped walking");
+                    Assert.False(spray.Result);
+                });
+            }
         }
 
         // J21 repair, J14 plant the seed, J15 hatch it, J18 burn the hive
